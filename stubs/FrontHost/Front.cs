@@ -35,6 +35,7 @@ namespace FrontHost
         private IExternalPaymentProcessor processor;
         private PaymentType paymentType;
         private IFrontPlugin plugin;
+        private int lastOrderNumber;
 
         public List<Order> Orders { get; } = new List<Order>();
 
@@ -106,7 +107,7 @@ namespace FrontHost
                         buttons[int.Parse(words[1]) - 1].Item2(this, this, null);
                         break;
                     case "order":
-                        order = new Order { Number = Orders.Count + 1 };
+                        order = new Order { Number = ++lastOrderNumber };
                         foreach (string price in words.Skip(1))
                             order.ItemList.Add(new Item { Name = "Item " + (order.ItemList.Count + 1), Amount = 1, Sum = decimal.Parse(price, CultureInfo.InvariantCulture) });
                         Orders.Add(order);
