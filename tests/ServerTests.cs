@@ -22,15 +22,24 @@ namespace BonusBagPlugin.Tests
         }
 
         /// <summary>
-        /// Makes order 1 of the prices, stores the record that CollectData would for the card, then
-        /// runs the script and unloads; the order stays readable when deleted.
+        /// Makes order 1 of the prices and stores the record that CollectData would for the card;
+        /// the commands and popups read the input.
+        /// </summary>
+        private static Front Ordered(string prices, string card, string input, StringWriter output, bool offline = false)
+        {
+            Front front = PluginTests.Load(input, output);
+            front.Execute("order " + prices);
+            Storage.AddData(new BPOSData { card_number = card, balance = Balance(card), order = front.Orders[0].Id, offline = offline });
+            return front;
+        }
+
+        /// <summary>
+        /// Runs the script on a new order 1, then unloads; the order stays readable when deleted.
         /// </summary>
         private static Order Pay(string prices, string card, string script, StringWriter output, bool offline = false)
         {
-            Front front = PluginTests.Load(script, output);
-            front.Execute("order " + prices);
+            Front front = Ordered(prices, card, script, output, offline);
             Order order = front.Orders[0];
-            Storage.AddData(new BPOSData { card_number = card, balance = Balance(card), order = order.Id, offline = offline });
             front.Run();
             return order;
         }
@@ -120,10 +129,8 @@ namespace BonusBagPlugin.Tests
             using (Start())
             {
                 StringWriter output = new StringWriter();
-                Front front = PluginTests.Load("1\n", output);
-                front.Execute("order 300 200");
+                Front front = Ordered("300 200", "1001", "1\n", output);
                 Guid id = front.Orders[0].Id;
-                Storage.AddData(new BPOSData { card_number = "1001", balance = 50000, order = id });
                 front.Execute("pay 1");
                 Storage.SetRRN(id, "99");
                 front.Execute("return 1");
