@@ -54,10 +54,16 @@ namespace Resto.Front.Api.BonusBagPlugin
             // Storage is saved only after all subscriptions are disposed, so no handler changes it
             // after the save.
             Storage.Save();
-            ShutdownUiDispatcher();
+            if (uiThread != null)
+                ShutdownUiDispatcher();
         }
 
         private Object lock_object = new Object();
+        /// <summary>
+        /// The UI thread that InitializeUiDispatcher started; null when the host owns the
+        /// Application or the start failed before it.
+        /// </summary>
+        private static Thread uiThread;
 
         public BonusBagPlugin()
         {
@@ -393,7 +399,7 @@ namespace Resto.Front.Api.BonusBagPlugin
 
             using (ManualResetEvent uiThreadStartedSignal = new ManualResetEvent(false))
             {
-                Thread uiThread = new Thread(() =>
+                uiThread = new Thread(() =>
                 {
                     var app = new System.Windows.Application();
                     // Explicit shutdown keeps the dispatcher alive when a CardWindow closes.
@@ -417,8 +423,8 @@ namespace Resto.Front.Api.BonusBagPlugin
         }
 
         /// <summary>
-        /// Stops the dispatcher and waits for its thread to exit. Application.Current must be
-        /// non-null here.
+        /// Stops the dispatcher and waits for its thread to exit. Called only for the thread that
+        /// InitializeUiDispatcher started.
         /// </summary>
         private static void ShutdownUiDispatcher()
         {

@@ -41,6 +41,7 @@ namespace BonusBagPlugin.Tests
             front.Run();
             Assert.Contains("4. САКВОЯЖ Бонус - проверка карты", output.ToString());
             Assert.DoesNotContain("5. ", output.ToString());
+            Assert.DoesNotContain("Unload failed", output.ToString());
         }
 
         [Fact]
