@@ -162,7 +162,7 @@ namespace Resto.Front.Api.BonusBagPlugin
                     // The order is dropped from OrderWatcher.Orders before its payment item is
                     // deleted.
                     OrderWatcher.Orders.RemoveAll(a => a == order.Id);
-                    operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("12344321"));
+                    operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin(Properties.Settings.Default.pin));
                     return;
                 }
                 else if (action == -1)
@@ -202,21 +202,21 @@ namespace Resto.Front.Api.BonusBagPlugin
                     }
 
                     // The same amount is passed as all three sums of the item.
-                    operationService.ChangePaymentItemSum(max_spend, max_spend, max_spend, paymentItem, order, operationService.AuthenticateByPin("12344321"));
+                    operationService.ChangePaymentItemSum(max_spend, max_spend, max_spend, paymentItem, order, operationService.AuthenticateByPin(Properties.Settings.Default.pin));
                 }
                 else
                 {
                     // A zero balance leaves nothing to spend, so the order falls back to earning.
                     PluginContext.Operations.AddNotificationMessage("По карте " + data.card_number + " будет произведено начисление бонусов", "САКВОЯЖ Бонус");
                     OrderWatcher.Orders.RemoveAll(a => a == order.Id);
-                    operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("12344321"));
+                    operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin(Properties.Settings.Default.pin));
                 }
             }
             catch (Exception em)
             {
                 PluginContext.Log.Error(em.ToString());
                 OrderWatcher.Orders.RemoveAll(a => a == order.Id);
-                operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin("12344321"));
+                operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin(Properties.Settings.Default.pin));
             }
         }
 

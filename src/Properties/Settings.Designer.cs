@@ -39,5 +39,14 @@ namespace Resto.Front.Api.BonusBagPlugin.Properties {
                 return ((string)(this["url"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("12344321")]
+        public string pin {
+            get {
+                return ((string)(this["pin"]));
+            }
+        }
     }
 }
