@@ -171,10 +171,6 @@ namespace Resto.Front.Api.BonusBagPlugin
                     // dismissed chooser leaves the order without this payment.
                     throw new Exception("Действие отменено");
                 }
-                // Marks the order as spend before the server call, so CashChequePrinting will not
-                // also accrue bonuses on it.
-                Storage.SetSpend(order.Id);
-
                 Bill b = Methods.GetBill(order.Id);
                 PluginContext.Log.Info(Newtonsoft.Json.JsonConvert.SerializeObject(b));
 
@@ -184,6 +180,10 @@ namespace Resto.Front.Api.BonusBagPlugin
                 var val = BPOS.Payment(data.card_number, 1, order.Id, b, out result, out string rrn, out int balance);
                 if (val < 0)
                     throw new PaymentActionFailedException(BPOS.GetErrorMessageString(val));
+                // Marks the order as spend once the server took bonuses, so CashChequePrinting will
+                // not also accrue bonuses on it; a refused or zero spend earns instead.
+                if (balance > 0)
+                    Storage.SetSpend(order.Id);
                 PluginContext.Log.Info(result);
                 Storage.SetRRN(order.Id, rrn);
 
@@ -194,11 +194,12 @@ namespace Resto.Front.Api.BonusBagPlugin
                     // The balance arrives in hundredths, so 12345 becomes 123.45.
                     decimal max_spend = ((decimal)balance / 100);
 
-                    // Caps spending so at least min_sum remains to be paid. Example: a bill of 500
-                    // with min_sum 100 and a balance of 450 gives a spend of 400.
+                    // Caps spending so at least min_sum remains to be paid, and at 0 when the bill is
+                    // below min_sum. Example: a bill of 500 with min_sum 100 and a balance of 450
+                    // gives a spend of 400.
                     if ((order.ResultSum - max_spend) < (decimal)Properties.Settings.Default.min_sum)
                     {
-                        max_spend = (order.ResultSum - (decimal)Properties.Settings.Default.min_sum);
+                        max_spend = Math.Max(0, order.ResultSum - (decimal)Properties.Settings.Default.min_sum);
                     }
 
                     // The same amount is passed as all three sums of the item.
@@ -215,6 +216,7 @@ namespace Resto.Front.Api.BonusBagPlugin
             catch (Exception em)
             {
                 PluginContext.Log.Error(em.ToString());
+                PluginContext.Operations.AddErrorMessage(em.Message, "САКВОЯЖ Бонус");
                 OrderWatcher.Orders.RemoveAll(a => a == order.Id);
                 operationService.DeletePaymentItem(paymentItem, order, operationService.AuthenticateByPin(Properties.Settings.Default.pin));
             }

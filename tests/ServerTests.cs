@@ -73,12 +73,13 @@ namespace BonusBagPlugin.Tests
         }
 
         /// <summary>
-        /// The item is what the server took, less what keeps min_sum (1) to pay.
+        /// The item is what the server took, less what keeps min_sum (1) to pay, and never below 0.
         /// </summary>
         [Theory]
-        [InlineData("800", 500)]
-        [InlineData("300 200", 499)]
-        public void SpendSetsItemToSpendable(string prices, decimal expected)
+        [InlineData("800", 500, "500.00", 0)]
+        [InlineData("300 200", 499, "500.00", 0)]
+        [InlineData("0.50", 0, "0.50", 49950)]
+        public void SpendSetsItemToSpendable(string prices, decimal expected, string taken, int left)
         {
             using (Start())
             {
@@ -86,8 +87,8 @@ namespace BonusBagPlugin.Tests
                 Order order = Pay(prices, "1001", "pay 1\n1\n", output);
                 Assert.Equal(expected, order.PaymentList.Single().Sum);
                 Assert.Equal("1", Storage.GetData(order.Id).rrn);
-                Assert.Contains("  | Списано: 500.00", output.ToString());
-                Assert.Equal(0, Balance("1001"));
+                Assert.Contains("  | Списано: " + taken, output.ToString());
+                Assert.Equal(left, Balance("1001"));
             }
         }
 
@@ -102,6 +103,19 @@ namespace BonusBagPlugin.Tests
                 Assert.Equal("1", Storage.GetData(order.Id).rrn);
                 string text = output.ToString();
                 Assert.True(text.IndexOf("  | Начислено: 25.00") > text.IndexOf("  Total 500"));
+                Assert.Equal(52500, Balance("1001"));
+            }
+        }
+
+        [Fact]
+        public void RefusedSpendEarnsOnCheque()
+        {
+            Front front = Ordered("300 200", "1001", "1\n", new StringWriter());
+            front.Execute("pay 1");
+            using (Start())
+            {
+                front.Execute("cheque 1");
+                front.Run();
                 Assert.Equal(52500, Balance("1001"));
             }
         }
@@ -142,8 +156,8 @@ namespace BonusBagPlugin.Tests
         }
 
         /// <summary>
-        /// A zero balance, a dismissed chooser and an offline record each delete the bonus payment
-        /// and spend nothing.
+        /// A zero balance, a dismissed chooser and an offline record each delete the bonus payment,
+        /// spend nothing and earn on the cheque.
         /// </summary>
         [Theory]
         [InlineData("1002", "1", false)]
@@ -155,9 +169,9 @@ namespace BonusBagPlugin.Tests
             {
                 StringWriter output = new StringWriter();
                 int before = Balance(card);
-                Order order = Pay("300 200", card, "pay 1\n" + answer + "\n", output, offline);
+                Order order = Pay("300 200", card, "pay 1\n" + answer + "\ncheque 1\n", output, offline);
                 Assert.Empty(order.PaymentList);
-                Assert.Equal(before, Balance(card));
+                Assert.Equal(before + 2500, Balance(card));
                 Assert.Equal(!offline, output.ToString().Contains("Выберите действие"));
             }
         }
