@@ -250,7 +250,7 @@ namespace Resto.Front.Api.BonusBagPlugin
         {
             // At session close every per-order record is cleared and saved, so later deletions or
             // returns cannot cancel those operations through the plugin.
-            Storage.RemoveAllata();
+            Storage.RemoveAllData();
             Storage.Save();
         }
 

@@ -77,7 +77,7 @@ namespace Resto.Front.Api.BonusBagPlugin
                 data.rrn = rrn;
         }
 
-        public static void RemoveAllata()
+        public static void RemoveAllData()
         {
             lock (lock_object)
             {
