@@ -86,8 +86,8 @@ namespace Resto.Front.Api.BonusBagPlugin
                 OrderWatcher w = new OrderWatcher();
                 subscriptions.Push(w);
                 subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(w));
-                w.OnOrderDeleted += Wathcer_OnOrderDeleted;
-                w.OnPaymentTypeDeleted += Wathcer_OnPaymentType;
+                w.OnOrderDeleted += Watcher_OnOrderDeleted;
+                w.OnPaymentTypeDeleted += Watcher_OnPaymentTypeDeleted;
 
                 paymentItem = new BonusBagPaymentProcessor();
                 subscriptions.Push(paymentItem);
@@ -107,7 +107,7 @@ namespace Resto.Front.Api.BonusBagPlugin
         /// When an order is deleted, a spend recorded with an RRN is cancelled. It is skipped while
         /// ReturnPayment is running, which already does the CashBack.
         /// </summary>
-        private void Wathcer_OnOrderDeleted(object sender, IOrder e)
+        private void Watcher_OnOrderDeleted(object sender, IOrder e)
         {
             if (operation_in_progress)
                 return;
@@ -143,7 +143,7 @@ namespace Resto.Front.Api.BonusBagPlugin
         /// Like the order-deleted handler, but only for spend orders. Earn orders have no bonus
         /// payment item to lose.
         /// </summary>
-        private void Wathcer_OnPaymentType(object sender, IOrder e)
+        private void Watcher_OnPaymentTypeDeleted(object sender, IOrder e)
         {
             if (operation_in_progress)
                 return;
