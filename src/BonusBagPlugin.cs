@@ -33,12 +33,12 @@ namespace Resto.Front.Api.BonusBagPlugin
         {
             get
             {
-                return PluginContext.Operations.GetActivePaymentTypes(paymentItem).FirstOrDefault();
+                return PluginContext.Operations.GetActivePaymentTypes(paymentProcessor).FirstOrDefault();
             }
         }
 
         public static bool operation_in_progress { get; set; }
-        static BonusBagPaymentProcessor paymentItem;
+        static BonusBagPaymentProcessor paymentProcessor;
         public static bool debug = true;
         /// <summary>
         /// The stack disposes subscriptions in reverse order of registration.
@@ -89,9 +89,9 @@ namespace Resto.Front.Api.BonusBagPlugin
                 w.OnOrderDeleted += Watcher_OnOrderDeleted;
                 w.OnPaymentTypeDeleted += Watcher_OnPaymentTypeDeleted;
 
-                paymentItem = new BonusBagPaymentProcessor();
-                subscriptions.Push(paymentItem);
-                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentItem));
+                paymentProcessor = new BonusBagPaymentProcessor();
+                subscriptions.Push(paymentProcessor);
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentProcessor));
 
                 // Started last, inside the try. If an earlier step throws, the UI thread is never
                 // created and CardWindow cannot be shown.
