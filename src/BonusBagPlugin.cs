@@ -284,15 +284,15 @@ namespace Resto.Front.Api.BonusBagPlugin
         public void Report(IViewManager vm, IReceiptPrinter printer, IProgressBar pb)
         {
             string fName = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "date");
-            DateTime dTF = DateTime.Now.Date;
+            DateTime from = DateTime.Now.Date;
             if (System.IO.File.Exists(fName))
             {
                 // DateTime.Parse reads the text written by DateTime.Now.ToString() in
                 // CafeSessionOpening, so both use the current culture format.
-                dTF = DateTime.Parse(System.IO.File.ReadAllText(fName));
+                from = DateTime.Parse(System.IO.File.ReadAllText(fName));
             }
 
-            string receipt = BPOS.Report(dTF, DateTime.Now);
+            string receipt = BPOS.Report(from, DateTime.Now);
 
             printer.Print(new ReceiptSlip { Doc = GenerateDoc(receipt) });
 
@@ -302,13 +302,13 @@ namespace Resto.Front.Api.BonusBagPlugin
         public void SummaryReport(IViewManager vm, IReceiptPrinter printer, IProgressBar pb)
         {
             string fName = System.IO.Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "date");
-            DateTime dTF = DateTime.Now.Date;
+            DateTime from = DateTime.Now.Date;
             if (System.IO.File.Exists(fName))
             {
-                dTF = DateTime.Parse(System.IO.File.ReadAllText(fName));
+                from = DateTime.Parse(System.IO.File.ReadAllText(fName));
             }
 
-            string receipt = BPOS.ReportSummary(dTF, DateTime.Now);
+            string receipt = BPOS.ReportSummary(from, DateTime.Now);
 
             printer.Print(new ReceiptSlip { Doc = GenerateDoc(receipt) });
 
