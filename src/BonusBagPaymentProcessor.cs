@@ -197,9 +197,9 @@ namespace Resto.Front.Api.BonusBagPlugin
                     // Caps spending so at least min_sum remains to be paid, and at 0 when the bill is
                     // below min_sum. Example: a bill of 500 with min_sum 100 and a balance of 450
                     // gives a spend of 400.
-                    if ((order.ResultSum - max_spend) < (decimal)Properties.Settings.Default.min_sum)
+                    if ((order.ResultSum - max_spend) < Properties.Settings.Default.min_sum)
                     {
-                        max_spend = Math.Max(0, order.ResultSum - (decimal)Properties.Settings.Default.min_sum);
+                        max_spend = Math.Max(0, order.ResultSum - Properties.Settings.Default.min_sum);
                     }
 
                     // The same amount is passed as all three sums of the item.
